@@ -310,7 +310,7 @@ namespace GarreMex.CardTerminal
             return ResponseOK;
         }
 
-        private static string GetStatusInfo(JobStatusUpdate update)
+        internal static string GetStatusInfo(JobStatusUpdate update)
         {
             // The switch has no default arm; any other update subtype throws here.
             return update switch
