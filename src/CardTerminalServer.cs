@@ -45,12 +45,18 @@ namespace GarreMex.CardTerminal
 
         public TerminalInstance? GetTerminalByMacAddress(string macAddress)
         {
-            return RegisteredTerminals.GetValueOrDefault(macAddress);
+            lock (RegisteredTerminals)
+            {
+                return RegisteredTerminals.GetValueOrDefault(macAddress);
+            }
         }
 
         public IEnumerable<TerminalInstance> GetTerminals()
         {
-            return RegisteredTerminals.Values;
+            lock (RegisteredTerminals)
+            {
+                return RegisteredTerminals.Values.ToList();
+            }
         }
 
         public CardTerminalServer(JobStatusUpdateCallback callback)

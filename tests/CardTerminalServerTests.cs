@@ -88,6 +88,12 @@ namespace GarreMex.CardTerminal.Tests
             var terminal = Assert.Single(Server.GetTerminals());
             Assert.Equal(MacAddress, terminal.MacAddress);
             Assert.Equal(new[] { TerminalCapability.Payment }, terminal.Capabilities);
+
+            // the host lists the terminals while another one registers
+            using var listing = Server.GetTerminals().GetEnumerator();
+            Assert.True(listing.MoveNext());
+            await Register("aa:bb:cc:00:00:02");
+            Assert.False(listing.MoveNext());
         }
 
         [Fact]
