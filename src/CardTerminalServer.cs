@@ -66,10 +66,7 @@ namespace GarreMex.CardTerminal
 
         public bool HandleRequest(HttpHandlerArgs args)
         {
-            var request = args.Request;
-            var response = HandleRequest(request);
-
-            args.Response = response;
+            args.Response = HandleRequest(args.Request);
 
             return true;
         }
@@ -108,14 +105,13 @@ namespace GarreMex.CardTerminal
 
             // Each handler returns null for unparseable or version-mismatched input, which
             // BuildResponse turns into 400.
-            var response = request.RootPath switch
+            return request.RootPath switch
             {
                 "/card_terminal_api/register_terminal/" => BuildResponse(TerminalRegistered(GetContentObject<Terminal>(request.ContentText!))),
                 "/card_terminal_api/poll_job/" => BuildResponse(PaymentJobPolled(request["terminal_mac"])),
                 "/card_terminal_api/update_job_state/" => BuildResponse(PaymentStateUpdated(GetContentObject<JobStatusUpdate>(request.ContentText!))),
                 _ => new HttpResponse { Status = "HTTP/1.0 404 Not found\r\n" },
             };
-            return response;
         }
 
         private static HttpResponse BuildResponse(string? content)
@@ -126,14 +122,13 @@ namespace GarreMex.CardTerminal
                 return new HttpResponse { Status = "HTTP/1.1 400 Bad Request\r\n" };
             }
 
-            var response = new HttpResponse(content)
+            return new HttpResponse(content)
             {
                 Status = "HTTP/1.1 200 OK\r\n",
                 ContentType = content == ResponseOK ?
                     "text/plain" :
                     "application/json",
             };
-            return response;
         }
 
         /// <summary>
