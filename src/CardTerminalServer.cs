@@ -137,7 +137,7 @@ namespace GarreMex.CardTerminal
         /// </summary>
         private static TData? GetContentObject<TData>(string text) where TData : class
         {
-            API.Message<TData>? messageBuf;
+            API.Message<TData>? message;
             try
             {
                 // Type names are vetted on the raw token tree first, so JsonConvert never
@@ -147,19 +147,19 @@ namespace GarreMex.CardTerminal
                     Log.Error($"rejecting JSON with unsupported type information: {text}");
                     return default;
                 }
-                messageBuf = JsonConvert.DeserializeObject<API.Message<TData>>(text, JsonSerializerSettings);
+                message = JsonConvert.DeserializeObject<API.Message<TData>>(text, JsonSerializerSettings);
             }
             catch
             {
                 Log.Error($"failed parsing JSON: {text}");
                 return default;
             }
-            if (messageBuf is null || !messageBuf.DoesVersionMatch())
+            if (message is null || !message.DoesVersionMatch())
             {
                 return default;
             }
 
-            return messageBuf.Data;
+            return message.Data;
         }
 
         private static bool HasOnlyApiTypeNames(JToken token)
