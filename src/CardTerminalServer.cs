@@ -209,7 +209,7 @@ namespace GarreMex.CardTerminal
             return type.GetGenericArguments().All(a => a.IsPrimitive || a == typeof(string) || IsApiType(a));
         }
 
-        private string? TerminalRegistered(Terminal terminal)
+        private string? TerminalRegistered(Terminal? terminal)
         {
             if (terminal is null)
             {
